@@ -209,6 +209,8 @@ public static partial class CacheExtensions
         var isRedisEnabled = configuration.GetValue<bool>("Redis:IsEnabled");
         if (!isRedisEnabled)
         {
+            var logger = serviceProvider.GetRequiredService<ILoggerFactory>().CreateLogger(nameof(CacheExtensions));
+            CacheExtensionsLog.SearchKeysSkippedRedisDisabled(logger, pattern);
             return new List<string>();
         }
 

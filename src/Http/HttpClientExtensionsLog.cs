@@ -4,6 +4,19 @@ namespace OBSAVIK.Http;
 
 internal static partial class HttpClientExtensionsLog
 {
+    #region LoggingHandler
+
+    [LoggerMessage(EventId = 5010, Level = LogLevel.Information, Message = "HTTP {Method} {Url}")]
+    public static partial void RequestStarting(this ILogger logger, string method, string url);
+
+    [LoggerMessage(EventId = 5011, Level = LogLevel.Information, Message = "HTTP {Method} {Url} responded {StatusCode} in {ElapsedMilliseconds}ms")]
+    public static partial void ResponseReceived(this ILogger logger, string method, string url, int statusCode, long elapsedMilliseconds);
+
+    [LoggerMessage(EventId = 5012, Level = LogLevel.Error, Message = "HTTP {Method} {Url} failed after {ElapsedMilliseconds}ms")]
+    public static partial void RequestFailed(this ILogger logger, string method, string url, long elapsedMilliseconds, Exception exception);
+
+    #endregion
+
     #region Timeouts y reintentos
 
     /// <summary>

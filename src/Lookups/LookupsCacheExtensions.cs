@@ -1,5 +1,5 @@
 using System.Linq.Expressions;
-using OBSAVIK.Caches.CacheExtensions;
+using static OBSAVIK.Caches.CacheExtensions;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 

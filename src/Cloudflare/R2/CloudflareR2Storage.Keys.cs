@@ -1,0 +1,18 @@
+namespace OBSAVIK.Cloudflare.R2;
+
+public partial class CloudflareR2Storage
+{
+    /// <summary>
+    /// Makes a version id one safe key segment: each character other than an ASCII letter, a
+    /// digit, '-', '_' or '.' becomes '_'.
+    /// </summary>
+    private static string SanitizeVersionSegment(string versionId)
+        => string.Create(versionId.Length, versionId, static (span, source) =>
+        {
+            for (var i = 0; i < source.Length; i++)
+            {
+                var c = source[i];
+                span[i] = char.IsAsciiLetterOrDigit(c) || c is '-' or '_' or '.' ? c : '_';
+            }
+        });
+}
