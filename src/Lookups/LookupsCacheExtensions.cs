@@ -127,7 +127,8 @@ public static class LookupsCacheExtensions
         }
 
         // This must read the same switch as the read path, or pages stored in one cache would be
-        // left behind in the other.
+        // left behind in the other. Both paths key their pages with HybridCache.GetCacheKey, so
+        // both search with its pattern.
         return configuration.GetValue("Cache:Lookups:IsHybridCacheEnable", false)
             ? HybridCache.InvalidateCacheByPatternAsync(
                    serviceProvider,
@@ -136,7 +137,7 @@ public static class LookupsCacheExtensions
                    cancellationToken: cancellationToken)
             : DistributedCache.InvalidateCacheByPatternAsync(
                    serviceProvider,
-                   DistributedCache.GetSearchPattern<TEntity>(
+                   HybridCache.GetSearchPattern<TEntity>(
                        LookupCache),
                    cancellationToken: cancellationToken);
     }
