@@ -30,7 +30,7 @@ public static class StringLocalizerExtensions
     {
         if (localizer is null)
         {
-            return defaultText;
+            return args.Length > 0 ? string.Format(CultureInfo.CurrentCulture, defaultText, args) : defaultText;
         }
 
         var hasArguments = args.Length > 0;

@@ -139,7 +139,9 @@ public static class PdfUploadSecurityScanner
             // 4. AcroForm fields can embed JavaScript/action dictionaries  .
             if (document.AcroForm != null)
             {
-                findings.AddRange(document.AcroForm.Fields.Cast<PdfAcroField>()
+                // The field collection holds references, so each field's dictionary is resolved by index.
+                var fields = document.AcroForm.Fields.Elements;
+                findings.AddRange(Enumerable.Range(0, fields.Count).Select(fields.GetDictionary)
                     .SelectMany(field => field.Elements.Keys, (field, key) => new { field, key })
                     .Select(a => new { a.key, value = a.field.Elements[a.key]?.ToString() })
                     .Where(a => IsSuspicious(a.key) || IsSuspicious(a.value))
