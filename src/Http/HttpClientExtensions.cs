@@ -168,6 +168,10 @@ public static class HttpClientExtensions
         Func<int, TimeSpan> retryDelayProvider = attempt =>
             TimeSpan.FromSeconds(Math.Pow(options.BaseDelaySeconds, attempt));
 
+        // The selector below runs once per request; the breaker keeps state, so one is made for this
+        // client on its first request and shared by all of them.
+        IAsyncPolicy<HttpResponseMessage>? sharedCircuitBreakerPolicy = null;
+
         builder.AddPolicyHandler((sp, request) =>
         {
             // Loggers por etiqueta
@@ -192,9 +196,10 @@ public static class HttpClientExtensions
                     return Task.CompletedTask;
                 });
 
-            // Condición base de reintento (transitorios HTTP)
+            // Condición base de reintento (transitorios HTTP y timeouts por intento)
             var isTransientHttp = HttpPolicyExtensions
-                .HandleTransientHttpError();
+                .HandleTransientHttpError()
+                .Or<Polly.Timeout.TimeoutRejectedException>();
 
             // 404 counts as retryable only for retries; the circuit breaker below still ignores
             // it.
@@ -214,7 +219,7 @@ public static class HttpClientExtensions
 
             // The breaker counts only transient errors (5xx, 408, network failures), each one
             // after its retries are exhausted.
-            var circuitBreakerPolicy = HttpPolicyExtensions
+            var circuitBreakerPolicy = LazyInitializer.EnsureInitialized(ref sharedCircuitBreakerPolicy, () => HttpPolicyExtensions
                 .HandleTransientHttpError()
                 .CircuitBreakerAsync(
                     handledEventsAllowedBeforeBreaking: options.CircuitBreakerFailureCount,
@@ -231,7 +236,7 @@ public static class HttpClientExtensions
                     onHalfOpen: () =>
                     {
                         HttpClientExtensionsLog.CircuitHalfOpenInfo(loggerBreaker);
-                    });
+                    }));
 
             // TIMEOUT TOTAL (WALL CLOCK): deadline absoluto para todos los intentos
             var totalTimeout = CalculateOverallTimeoutSeconds(options);

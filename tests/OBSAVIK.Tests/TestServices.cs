@@ -13,7 +13,7 @@ internal static class TestServices
     /// <summary>The Redis server the tests use; stubs/start.sh starts it at the default.</summary>
     public static string Redis => Environment.GetEnvironmentVariable("OBSAVIK_TEST_REDIS") ?? "127.0.0.1:6379";
 
-    public static ServiceProvider Build(IDictionary<string, string?> settings, Action<IServiceCollection>? configure = null, TestLoggerProvider? logs = null)
+    public static ServiceProvider Build(Dictionary<string, string?> settings, Action<IServiceCollection>? configure = null, TestLoggerProvider? logs = null)
     {
         var services = new ServiceCollection();
         services.AddSingleton<IConfiguration>(new ConfigurationBuilder().AddInMemoryCollection(settings).Build());
@@ -27,7 +27,7 @@ internal static class TestServices
     }
 
     /// <summary>Caching with Redis as the second tier, as the cache jobs need it.</summary>
-    public static ServiceProvider BuildCache(IDictionary<string, string?> settings, TestLoggerProvider? logs = null, Action<IServiceCollection>? configure = null)
+    public static ServiceProvider BuildCache(Dictionary<string, string?> settings, TestLoggerProvider? logs = null, Action<IServiceCollection>? configure = null)
         => Build(settings, services =>
         {
             services.RegisterCacheServices(o =>
