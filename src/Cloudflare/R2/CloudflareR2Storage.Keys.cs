@@ -7,12 +7,5 @@ public partial class CloudflareR2Storage
     /// digit, '-', '_' or '.' becomes '_'.
     /// </summary>
     private static string SanitizeVersionSegment(string versionId)
-        => string.Create(versionId.Length, versionId, static (span, source) =>
-        {
-            for (var i = 0; i < source.Length; i++)
-            {
-                var c = source[i];
-                span[i] = char.IsAsciiLetterOrDigit(c) || c is '-' or '_' or '.' ? c : '_';
-            }
-        });
+        => new(versionId.Select(c => char.IsAsciiLetterOrDigit(c) || c is '-' or '_' or '.' ? c : '_').ToArray());
 }
