@@ -42,7 +42,8 @@ fi
 if [ ! -d "$here/r2/node_modules" ]; then
   (cd "$here/r2" && npm ci --no-audit --no-fund --loglevel=error)
 fi
-if ! curl -sk https://127.0.0.1:4568/ >/dev/null 2>&1; then
+if ! curl -s -o /dev/null https://127.0.0.1:4568/; then
+  pkill -f "r2/server.js" && sleep 1 # one left running with another checkout's certificate
   nohup node --openssl-legacy-provider "$here/r2/server.js" 4568 "$run/r2" "$run/r2-key.pem" "$run/r2-cert.pem" >"$run/r2.log" 2>&1 &
 fi
 wait_for "R2 stand-in" "curl -s -o /dev/null https://127.0.0.1:4568/"
