@@ -101,7 +101,7 @@ public class LookupTests
         var filter = new LookupRequest(run);
 
         var first = await LookupsCacheExtensions.GetLookupCacheAsync(services, filter, NameHas(run));
-        var repeat = await LookupsCacheExtensions.GetLookupCacheAsync(services, new LookupRequest(run), NameHas(run));
+        await LookupsCacheExtensions.GetLookupCacheAsync(services, new LookupRequest(run), NameHas(run));
         Assert.Equal(0, first.TotalCount);
         Assert.Single(CountryDataManager.Calls);
 
