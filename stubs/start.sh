@@ -3,10 +3,13 @@
 # does not already answer, and the script returns once each answers.
 #   Redis: Debian's redis-server on 127.0.0.1:6379.
 #   Cloudflare R2: the stand-in in stubs/r2 (s3rver) on https://127.0.0.1:4568, keys S3RVER / S3RVER,
-#   with a self-signed certificate for 127.0.0.1 that is added to the machine's trusted roots.
+#   with a self-signed certificate for 127.0.0.1 that is added to the machine's trusted roots. Its
+#   process id goes to /run/obsavik-r2.pid, outside the checkout, so that a stand-in started from
+#   any checkout, whose certificate is no longer trusted, is ended by that id and started anew.
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
 run="$here/.run"
+pidfile=/run/obsavik-r2.pid
 mkdir -p "$run"
 
 wait_for() { # name, command
@@ -43,7 +46,9 @@ if [ ! -d "$here/r2/node_modules" ]; then
   (cd "$here/r2" && npm ci --no-audit --no-fund --loglevel=error)
 fi
 if ! curl -s -o /dev/null https://127.0.0.1:4568/; then
-  pkill -f "r2/server.js" && sleep 1 # one left running with another checkout's certificate
+  # one left running with another checkout's certificate: end it by the id its start recorded
+  [ -f "$pidfile" ] && kill "$(cat "$pidfile")" 2>/dev/null && sleep 1
   nohup node --openssl-legacy-provider "$here/r2/server.js" 4568 "$run/r2" "$run/r2-key.pem" "$run/r2-cert.pem" >"$run/r2.log" 2>&1 &
+  echo $! >"$pidfile"
 fi
 wait_for "R2 stand-in" "curl -s -o /dev/null https://127.0.0.1:4568/"

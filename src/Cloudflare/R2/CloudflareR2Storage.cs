@@ -346,7 +346,7 @@ public partial class CloudflareR2Storage : ICloudflareR2Storage
                 MaxKeys = Math.Min(max, 1000)
             }, cancellationToken);
 
-            foreach (var obj in list.S3Objects)
+            foreach (var obj in list.S3Objects ?? [])
             {
                 // extract version ID from filename (remove extension)
                 var vid = Path.GetFileNameWithoutExtension(obj.Key);
