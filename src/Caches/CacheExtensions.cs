@@ -56,6 +56,28 @@ public static partial class CacheExtensions
     }
 
     /// <summary>
+    /// Runs a caller's factory inside HybridCache and records whether it failed, so that the
+    /// factory's own error reaches the caller and is not taken for a cache error.
+    /// </summary>
+    private sealed class FactoryCall<T>(Func<Task<T>> factory)
+    {
+        public bool Failed { get; private set; }
+
+        public async ValueTask<T> RunAsync(CancellationToken cancellationToken)
+        {
+            try
+            {
+                return await factory.Invoke().ConfigureAwait(false);
+            }
+            catch
+            {
+                Failed = true;
+                throw;
+            }
+        }
+    }
+
+    /// <summary>
     /// Gets the cache entity type name from the supplied metadata.
     /// </summary>
     /// <param name="entityTypeInfo">The entity type metadata.</param>
@@ -65,12 +87,16 @@ public static partial class CacheExtensions
         // A plain type gives its short name, so two types with the same name in different
         // namespaces share keys.
         var key = entityTypeInfo.Name;
-        // Only an open generic definition has type parameters; a closed generic such as a
-        // constructed TEntity has none and keeps its short name.
-        if (entityTypeInfo.GenericTypeParameters.Length > 0) 
+        // A generic type, open or closed, gives its definition's full name; a closed one adds its
+        // type arguments' names, so OrderCacheItem<Order> gives "Namespace.Order`1<Order>".
+        if (entityTypeInfo.IsGenericType) 
         {
             // This is a cached version of a source entity: so remove the tail of the name
-            key = entityTypeInfo.FullName!.Replace("CacheItem", "");
+            key = entityTypeInfo.GetGenericTypeDefinition().FullName!.Replace("CacheItem", "");
+            if (!entityTypeInfo.IsGenericTypeDefinition)
+            {
+                key += "<" + string.Join(",", entityTypeInfo.GenericTypeArguments.Select(GetEntityTypeName)) + ">";
+            }
         }
         return key;
     }

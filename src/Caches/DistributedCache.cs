@@ -138,6 +138,7 @@ public static partial class CacheExtensions
             }
 
             var configuration = serviceProvider.GetRequiredService<IConfiguration>();
+            var factoryCall = new FactoryCall<TEntity>(factory);
             try
             {
                 var cache = serviceProvider.GetRequiredService<Microsoft.Extensions.Caching.Hybrid.HybridCache>();
@@ -146,7 +147,7 @@ public static partial class CacheExtensions
                 // by the Unhashed methods.
                 return await cache.GetOrCreateAsync(
                     cacheKey,
-                    async _ => await factory.Invoke().ConfigureAwait(false),
+                    factoryCall.RunAsync,
                     new HybridCacheEntryOptions
                     {
                         Expiration = redisExpiry ?? TimeSpan.FromMinutes(configuration.GetValue<int>("Cache:DefaultRedisLifeTimeInMinute", 1440)),
@@ -154,7 +155,7 @@ public static partial class CacheExtensions
                     },
                     cancellationToken: cancellationToken).ConfigureAwait(false);
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!factoryCall.Failed && !cancellationToken.IsCancellationRequested)
             {
                 var logger = serviceProvider.GetRequiredService<ILoggerFactory>().CreateLogger(nameof(CacheExtensions));
                 CacheExtensionsLog.DistributedCacheError(logger, ex);
@@ -217,9 +218,9 @@ public static partial class CacheExtensions
                 var logger = serviceProvider.GetRequiredService<ILoggerFactory>().CreateLogger(nameof(CacheExtensions));
                 CacheExtensionsLog.DistributedCacheError(logger, ex);
 
-                // If the factory itself throws, it is run a second time here, and an exception
-                // from that call reaches the caller.
-                return await factory.Invoke().ConfigureAwait(false);
+                // Cache read and store errors are handled inside their own calls, so this is the
+                // factory's own error; it reaches the caller and the factory is not run again.
+                throw;
             }
             finally
             {

@@ -136,6 +136,7 @@ public static partial class CacheExtensions
             }
 
             var configuration = serviceProvider.GetRequiredService<IConfiguration>();
+            var factoryCall = new FactoryCall<TEntity>(factory);
             try
             {
                 var cache = serviceProvider.GetRequiredService<Microsoft.Extensions.Caching.Hybrid.HybridCache>();
@@ -143,7 +144,7 @@ public static partial class CacheExtensions
                 // redisExpiry (default 1440 minutes). A memory hit never reaches Redis.
                 return await cache.GetOrCreateAsync(
                     cacheKey,
-                    async _ => await factory.Invoke().ConfigureAwait(false),
+                    factoryCall.RunAsync,
                     new HybridCacheEntryOptions
                     {
                         LocalCacheExpiration = memoryExpiry ?? TimeSpan.FromMinutes(configuration.GetValue<int>("Cache:DefaultMemoryLifeTimeInMinute", 60)),
@@ -151,7 +152,7 @@ public static partial class CacheExtensions
                     },
                     cancellationToken: cancellationToken).ConfigureAwait(false);
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!factoryCall.Failed && !cancellationToken.IsCancellationRequested)
             {
                 var logger = serviceProvider.GetRequiredService<ILoggerFactory>().CreateLogger(nameof(CacheExtensions));
                 CacheExtensionsLog.HybridCacheError(logger, ex);

@@ -101,6 +101,7 @@ public static partial class CacheExtensions
             }
 
             var configuration = serviceProvider.GetRequiredService<IConfiguration>();
+            var factoryCall = new FactoryCall<TEntity>(factory);
             try
             {
                 var cache = serviceProvider.GetRequiredService<Microsoft.Extensions.Caching.Hybrid.HybridCache>();
@@ -108,7 +109,7 @@ public static partial class CacheExtensions
                 // callers for the same key share a single factory call.
                 var result = await cache.GetOrCreateAsync(
                     cacheKey,
-                    async _ => await factory.Invoke().ConfigureAwait(false),
+                    factoryCall.RunAsync,
                     new HybridCacheEntryOptions
                     {
                         LocalCacheExpiration = memoryExpiry ?? TimeSpan.FromMinutes(configuration.GetValue<int>("Cache:DefaultMemoryLifeTimeInMinute", 60)),
@@ -121,13 +122,13 @@ public static partial class CacheExtensions
                 TrackedKeys.TryAdd(cacheKey, 0);
                 return result;
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!factoryCall.Failed && !cancellationToken.IsCancellationRequested)
             {
                 var logger = serviceProvider.GetRequiredService<ILoggerFactory>().CreateLogger(nameof(CacheExtensions));
                 CacheExtensionsLog.MemoryCacheError(logger, ex);
 
-                // On any cache failure the factory runs again. A factory that already failed
-                // inside the cache is called a second time.
+                // On a cache failure the factory runs again; a failed factory or a cancelled call
+                // is not retried.
                 return await factory.Invoke().ConfigureAwait(false);
             }
         }

@@ -264,9 +264,10 @@ public static class HttpClientExtensions
         if (options.OverallTimeoutSeconds is > 0)
             return options.OverallTimeoutSeconds.Value;
 
-        // With defaults this is 30s × (3 + 1) attempts + 2s × 3 retries = 126 seconds.
+        // The waits grow as the retry policy's do (BaseDelaySeconds ^ attempt), so with defaults
+        // this is 30s × (3 + 1) attempts + (2 + 4 + 8)s of waits = 134 seconds.
         var calculatedTimeout = TimeSpan.FromSeconds(options.PerTryTimeoutSeconds) * (options.RetryCount + 1) +
-                                TimeSpan.FromSeconds(options.BaseDelaySeconds * options.RetryCount);
+                                TimeSpan.FromSeconds(Enumerable.Range(1, options.RetryCount).Sum(attempt => Math.Pow(options.BaseDelaySeconds, attempt)));
 
         // Rounding up keeps a fractional result from cutting the last attempt short.
         return (int)Math.Ceiling(calculatedTimeout.TotalSeconds);

@@ -77,8 +77,16 @@ public static class RateLimitersExtensions
     /// <returns>The updated rate limiter options.</returns>  
     public static Microsoft.AspNetCore.RateLimiting.RateLimiterOptions ConfigureOnRejected(this Microsoft.AspNetCore.RateLimiting.RateLimiterOptions limiterOptions, RateLimiterOptions options)
     {
+        // A rejection by another registered policy is handed to the handler set before this one.
+        var previous = limiterOptions.OnRejected;
         limiterOptions.OnRejected = async (context, cancellationToken) =>
         {
+            if (previous is not null && context.HttpContext.GetEndpoint()?.Metadata.GetMetadata<EnableRateLimitingAttribute>()?.PolicyName is { } policyName && policyName != options.Name)
+            {
+                await previous(context, cancellationToken);
+                return;
+            }
+
             context.HttpContext.Response.StatusCode = options.RejectStatusCode;
 
             if (context.Lease.TryGetMetadata(MetadataName.RetryAfter, out var retryAfter))
@@ -134,11 +142,11 @@ public static class RateLimitersExtensions
                         _ => throw new ArgumentOutOfRangeException(nameof(options.BucketStrategy)),
                     };
 
-                    // Never throw when identity/IP is missing.
+                    // Never throw when identity/IP is missing: such requests share one bucket.
                     if (string.IsNullOrWhiteSpace(partitionKey))
                     {
                         RateLimitersLog.PartitionKeyResolveFailed(logger, options.BucketStrategy);
-                        partitionKey = $"unknown:{Guid.CreateVersion7()}";
+                        partitionKey = "unknown";
                     }
 
                     return RateLimitPartition.GetTokenBucketLimiter(partitionKey, _ =>

@@ -36,11 +36,14 @@ public class CacheKeyTests
     }
 
     [Fact]
-    public void EntityTypeNamesAreShortUnlessOpenGeneric()
+    public void EntityTypeNamesAreShortUnlessGeneric()
     {
         Assert.Equal("Order", CacheExtensions.GetEntityTypeName<Order>());
-        Assert.Equal("List`1", CacheExtensions.GetEntityTypeName<List<Order>>());
+        Assert.Equal("System.Collections.Generic.List`1<Order>", CacheExtensions.GetEntityTypeName<List<Order>>());
         Assert.Equal("OBSAVIK.Tests.Order`1", CacheExtensions.GetEntityTypeName(typeof(OrderCacheItem<>)));
+        // The cached items of two entity types have keys and patterns of their own.
+        Assert.Equal("OBSAVIK.Tests.Order`1<Order>", CacheExtensions.GetEntityTypeName<OrderCacheItem<Order>>());
+        Assert.False(CacheExtensions.DistributedCache.GetEntityCacheKey<OrderCacheItem<Box>>(1).StartsWith(CacheExtensions.DistributedCache.GetEntitySearchPattern<OrderCacheItem<Order>>().TrimEnd('*')));
     }
 
     [Fact]

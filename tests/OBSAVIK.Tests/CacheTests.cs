@@ -68,6 +68,12 @@ public class CacheTests
         Assert.Null(await DistributedCache.GetCacheAsync<Box>(second, key));
         await DistributedCache.StoreCacheAsync(first, key, Factory);
         Assert.Equal("value-2", (await DistributedCache.GetCacheAsync<Box>(second, key))!.Value);
+
+        // A failing factory or a cancelled call is not run again as a cache error.
+        var other = DistributedCache.GetEntityCacheKey<Order>(Guid.NewGuid());
+        await Assert.ThrowsAsync<InvalidOperationException>(() => DistributedCache.GetOrStoreCacheAsync<Box>(first, other, () => { _calls++; throw new InvalidOperationException(); }));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => DistributedCache.GetOrStoreCacheAsync(first, other, Factory, cancellationToken: new CancellationToken(true)));
+        Assert.Equal(3, _calls);
     }
 
     [Fact]

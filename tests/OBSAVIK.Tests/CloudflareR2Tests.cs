@@ -110,7 +110,7 @@ public class CloudflareR2Tests
 
         Assert.Equal(["v3", "v2", "v1"], (await storage.ListVersionsAsync($"{_folder}/doc.txt")).Select(v => v.VersionId));
         var two = await storage.ListVersionsAsync($"/{_folder}/doc.txt", max: 2);
-        Assert.Equal(["v2", "v1"], two.Select(v => v.VersionId));
+        Assert.Equal(["v3", "v2"], two.Select(v => v.VersionId));
         Assert.Equal(2, two[0].Size);
         Assert.Empty(await storage.ListVersionsAsync($"{_folder}/never-uploaded.txt"));
         Assert.True(await storage.ExistsAsync($"{_folder}/doc.txt", default));

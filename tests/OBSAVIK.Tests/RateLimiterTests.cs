@@ -75,9 +75,9 @@ public class RateLimiterTests
         Assert.Equal(HttpStatusCode.OK, await Get(client, "/users", "ann"));
         Assert.Equal(HttpStatusCode.TooManyRequests, await Get(client, "/users", "ann"));
         Assert.Equal(HttpStatusCode.OK, await Get(client, "/users", "bob"));
-        // Anonymous requests are never refused by a per-user policy.
+        // Anonymous requests share one bucket under a per-user policy.
         Assert.Equal(HttpStatusCode.OK, await Get(client, "/users"));
-        Assert.Equal(HttpStatusCode.OK, await Get(client, "/users"));
+        Assert.Equal(HttpStatusCode.TooManyRequests, await Get(client, "/users"));
         Assert.Contains("Attempted user-based rate limiting without authentication.", logs.Messages);
 
         Assert.Equal(HttpStatusCode.OK, await Get(client, "/addresses"));

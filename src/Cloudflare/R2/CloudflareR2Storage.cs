@@ -82,10 +82,10 @@ public partial class CloudflareR2Storage : ICloudflareR2Storage
         if (_configurations.MaxFileSizeKb > 0)
         {
             var maxFileBytes = (long)_configurations.MaxFileSizeKb * 1024;
-            // The part size is the file limit itself, raised to at least 5 MB; for example
-            // MaxFileSizeKb 20480 gives 20 MB files and 20 MB parts, while 1024 gives a 1 MB
-            // single-part limit but 5 MB parts.
-            var safePart = (int)Math.Max(maxFileBytes, MinMultipartPartBytes);
+            // The part size is the file limit itself, raised to at least 5 MB and kept within the
+            // largest array; for example MaxFileSizeKb 20480 gives 20 MB files and 20 MB parts,
+            // while 1024 gives a 1 MB single-part limit but 5 MB parts.
+            var safePart = (int)Math.Min(Math.Max(maxFileBytes, MinMultipartPartBytes), Array.MaxLength);
             return (maxFileBytes, safePart);
         }
 
@@ -169,7 +169,8 @@ public partial class CloudflareR2Storage : ICloudflareR2Storage
         {
             int read;
             // NOTE: input must be seekable if your SDK/clients do retries or SigV4 checksums.
-            while ((read = await input.ReadAtLeastAsync(buffer.AsMemory(0, buffer.Length), buffer.Length, throwOnEndOfStream: false, cancellationToken)) > 0)
+            // The first part is sent even when empty, because an upload must have one part.
+            while ((read = await input.ReadAtLeastAsync(buffer.AsMemory(0, buffer.Length), buffer.Length, throwOnEndOfStream: false, cancellationToken)) > 0 || partNumber == 1)
             {
                 // per-part Content-Length = 'read'
                 using var ms = new MemoryStream(buffer, 0, read, writable: false);
@@ -205,13 +206,14 @@ public partial class CloudflareR2Storage : ICloudflareR2Storage
         }
         catch
         {
-            // Ensure we don't leave dangling multiparts (cost & cleanup)
+            // Ensure we don't leave dangling multiparts (cost & cleanup), even when the caller's
+            // token has been cancelled
             await _amazonS3Client.AbortMultipartUploadAsync(new AbortMultipartUploadRequest
             {
                 BucketName = _configurations.BucketName,
                 Key = key,
                 UploadId = initResponse.UploadId
-            }, cancellationToken);
+            }, CancellationToken.None);
             throw;
         }
     }
@@ -343,7 +345,7 @@ public partial class CloudflareR2Storage : ICloudflareR2Storage
                 BucketName = _configurations.BucketName,
                 Prefix = prefix,
                 ContinuationToken = continuationToken,
-                MaxKeys = Math.Min(max, 1000)
+                MaxKeys = 1000
             }, cancellationToken);
 
             foreach (var obj in list.S3Objects ?? [])
@@ -355,20 +357,19 @@ public partial class CloudflareR2Storage : ICloudflareR2Storage
                     Key: obj.Key,
                     LastModified: obj.LastModified,
                     Size: obj.Size));
-                if (results.Count >= max) break;
             }
 
-            // Paging stops once max entries are collected, even if more keys remain under the
-            // prefix.
-            continuationToken = (list.IsTruncated.GetValueOrDefault() && results.Count < max)
+            // Every page is read, because the keys come in ascending order and the newest
+            // versions may be on the last page.
+            continuationToken = list.IsTruncated.GetValueOrDefault()
                 ? list.NextContinuationToken
                 : null;
 
-        } while (continuationToken is not null && results.Count < max);
+        } while (continuationToken is not null);
 
-        // newest first by VersionId
+        // newest first by VersionId, then the first max of them
         results.Sort((a, b) => string.Compare(b.VersionId, a.VersionId, StringComparison.Ordinal));
-        return results;
+        return results.Take(max).ToList();
     }
 
     public async Task<bool> ExistsAsync(string key, CancellationToken cancellationToken)
