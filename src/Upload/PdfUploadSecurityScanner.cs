@@ -8,6 +8,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using static OBSAVIK.Upload.UploadConstants;
 
 namespace OBSAVIK.Upload;
 
@@ -74,7 +75,7 @@ public static class PdfUploadSecurityScanner
             findings.AddRange(catalog.Elements.Keys
                 .Select(key => new { key, value = catalog.Elements[key]?.ToString() })
                 .Where(a => IsSuspicious(a.key) || IsSuspicious(a.value))
-                .Select(a => localizer.GetStringOrDefault("Upload:PdfScan:CatalogSuspiciousEntry", "Catalog contains suspicious entry: {0}", a.key)));
+                .Select(a => localizer.GetStringOrDefault(LocalizationKeys.PdfScan.CatalogSuspiciousEntry, "Catalog contains suspicious entry: {0}", a.key)));
 
             // 2. Check the document-level name tree (embedded JS lives here).
             var names = catalog.Elements.GetDictionary("/Names");
@@ -83,7 +84,7 @@ public static class PdfUploadSecurityScanner
                 findings.AddRange(names.Elements.Keys
                     .Select(nameKey => new { nameKey, nameVal = names.Elements[nameKey]?.ToString() })
                     .Where(a => IsSuspicious(a.nameKey) || IsSuspicious(a.nameVal))
-                    .Select(a => localizer.GetStringOrDefault("Upload:PdfScan:NamesSuspiciousEntry", "Names dictionary contains suspicious entry: {0}", a.nameKey)));
+                    .Select(a => localizer.GetStringOrDefault(LocalizationKeys.PdfScan.NamesSuspiciousEntry, "Names dictionary contains suspicious entry: {0}", a.nameKey)));
             }
 
             // 3. Walk each page's annotations ( /OpenAction JavaScript lives on pages & annots).
@@ -99,13 +100,13 @@ public static class PdfUploadSecurityScanner
                     var subtype = annotation.Elements.GetString("/Subtype");
                     if (IsSuspicious(subtype))
                     {
-                        findings.Add(localizer.GetStringOrDefault("Upload:PdfScan:PageSuspiciousAnnotationSubtype", "Page contains suspicious annotation subtype: {0}", subtype));
+                        findings.Add(localizer.GetStringOrDefault(LocalizationKeys.PdfScan.PageSuspiciousAnnotationSubtype, "Page contains suspicious annotation subtype: {0}", subtype));
                     }
 
                     findings.AddRange(annotation.Elements.Keys
                         .Select(elemKey => new { elemKey, val = annotation.Elements[elemKey]?.ToString() })
                         .Where(a => IsSuspicious(a.elemKey) || IsSuspicious(a.val))
-                        .Select(a => localizer.GetStringOrDefault("Upload:PdfScan:AnnotationSuspiciousEntry", "Annotation contains suspicious entry: {0}", a.elemKey)));
+                        .Select(a => localizer.GetStringOrDefault(LocalizationKeys.PdfScan.AnnotationSuspiciousEntry, "Annotation contains suspicious entry: {0}", a.elemKey)));
                     if (CheckAPdfAnnotation)
                     {
                         // Link Actions ( /A ) – GoToR, JavaScript links, etc.
@@ -115,7 +116,7 @@ public static class PdfUploadSecurityScanner
                             var jsRelated = IsSuspicious(aSubtype) || IsSuspicious(aDict.Elements.GetString("/JS"));
                             if (jsRelated)
                             {
-                                findings.Add(localizer.GetStringOrDefault("Upload:PdfScan:AnnotationASuspiciousAction", "Annotation /A contains suspicious action: {0}", aSubtype));
+                                findings.Add(localizer.GetStringOrDefault(LocalizationKeys.PdfScan.AnnotationASuspiciousAction, "Annotation /A contains suspicious action: {0}", aSubtype));
                             }
                         }
 
@@ -130,7 +131,7 @@ public static class PdfUploadSecurityScanner
                             findings.AddRange(aaDict.Elements.Keys
                                 .Select(key => new { key, value = aaDict.Elements[key]?.ToString() })
                                 .Where(a => IsSuspicious(a.key) || IsSuspicious(a.value))
-                                .Select(a => localizer.GetStringOrDefault("Upload:PdfScan:AnnotationAASuspiciousKeyOrValue", "Annotation /AA contains suspicious key or value: {0}", a.key)));
+                                .Select(a => localizer.GetStringOrDefault(LocalizationKeys.PdfScan.AnnotationAASuspiciousKeyOrValue, "Annotation /AA contains suspicious key or value: {0}", a.key)));
                         }
                     }
                 }
@@ -145,18 +146,18 @@ public static class PdfUploadSecurityScanner
                     .SelectMany(field => field.Elements.Keys, (field, key) => new { field, key })
                     .Select(a => new { a.key, value = a.field.Elements[a.key]?.ToString() })
                     .Where(a => IsSuspicious(a.key) || IsSuspicious(a.value))
-                    .Select(a => localizer.GetStringOrDefault("Upload:PdfScan:AcroFormSuspiciousContent", "AcroForm field contains suspicious content: {0}", a.key)));
+                    .Select(a => localizer.GetStringOrDefault(LocalizationKeys.PdfScan.AcroFormSuspiciousContent, "AcroForm field contains suspicious content: {0}", a.key)));
             }
         }
         catch (PdfReaderException ex)
         {
             // Unparseable / heavily corrupted documents are suspicious in their own right.
-            message = localizer.GetStringOrDefault("Upload:PdfScan:PdfParsingError", "PDF parsing error: {0}", ex.Message);
+            message = localizer.GetStringOrDefault(LocalizationKeys.PdfScan.PdfParsingError, "PDF parsing error: {0}", ex.Message);
             return true;
         }
         catch (Exception ex)
         {
-            message = localizer.GetStringOrDefault("Upload:PdfScan:ScanException", "Exception during scan: {0}", ex.Message);
+            message = localizer.GetStringOrDefault(LocalizationKeys.PdfScan.ScanException, "Exception during scan: {0}", ex.Message);
             return true;
         }
 

@@ -9,6 +9,7 @@ using System.Net;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
+using static OBSAVIK.Upload.UploadConstants;
 
 
 namespace OBSAVIK.Upload;
@@ -48,14 +49,14 @@ public static class UploadFileExtensions
     public static async Task ThrowExceptionIfNotValidAsync(this UploadedStreamContent input, IServiceProvider serviceProvider, string[] allowedContentTypes = null, CancellationToken cancellationToken = default)
     {
         var configuration = serviceProvider.GetRequiredService<IConfiguration>();
-        var localizer = serviceProvider.GetRequiredKeyedService<IStringLocalizer>("OBSAVIK:StringLocalizer");
+        var localizer = serviceProvider.GetRequiredKeyedService<IStringLocalizer>(Localizations.StringLocalizerExtensions.StringLocalizer);
 
         // Content type allow-list
-        allowedContentTypes ??= (_allowedContentTypes ??= configuration.GetSection("Upload:AllowedContentTypes").Get<string[]>() ?? []);
+        allowedContentTypes ??= (_allowedContentTypes ??= configuration.GetSection(Config.AllowedContentTypes).Get<string[]>() ?? []);
         if (!allowedContentTypes.Contains(input.ContentType, StringComparer.OrdinalIgnoreCase))
         {
             throw new HttpRequestException(
-                localizer.GetStringOrDefault("Upload:UnsupportedFileType", "The uploaded file type is not supported."),
+                localizer.GetStringOrDefault(LocalizationKeys.UnsupportedFileType, "The uploaded file type is not supported."),
                 null,
                 HttpStatusCode.UnsupportedMediaType);
         }
@@ -66,29 +67,29 @@ public static class UploadFileExtensions
         if (!isMimeMatch)
         {
             throw new HttpRequestException(
-                localizer.GetStringOrDefault("Upload:MimeMismatch", "The file content does not match its declared type."),
+                localizer.GetStringOrDefault(LocalizationKeys.MimeMismatch, "The file content does not match its declared type."),
                 null,
                 HttpStatusCode.BadRequest);
         }
         stream.SeekToBeginning();
 
         // Size limit
-        var allowedSizeMegaBytes = configuration.GetValue<int>("Upload:AllowedSizeMegaBytes", 5);
+        var allowedSizeMegaBytes = configuration.GetValue<int>(Config.AllowedSizeMegaBytes, 5);
         var allowedMaxBytes = allowedSizeMegaBytes * 1024 * 1024;
         if (input.ContentLength > allowedMaxBytes)
         {
             throw new HttpRequestException(
-                localizer.GetStringOrDefault("Upload:FileTooLarge", "The uploaded file exceeds the maximum allowed size of {0} MB.", allowedSizeMegaBytes),
+                localizer.GetStringOrDefault(LocalizationKeys.FileTooLarge, "The uploaded file exceeds the maximum allowed size of {0} MB.", allowedSizeMegaBytes),
                 null,
                 HttpStatusCode.RequestEntityTooLarge);
         }
 
         // PDF malicious-content scan (only when the declared type is PDF)
-        if (input.ContentType.Equals("application/pdf", StringComparison.OrdinalIgnoreCase)
+        if (input.ContentType.Equals(ContentTypes.Pdf, StringComparison.OrdinalIgnoreCase)
             && PdfUploadSecurityScanner.PdfIsMalicious(stream, out var message, localizer))
         {
             throw new HttpRequestException(
-                localizer.GetStringOrDefault("Upload:PdfMalicious", "The PDF file contains potentially unsafe content and cannot be accepted.", message),
+                localizer.GetStringOrDefault(LocalizationKeys.PdfMalicious, "The PDF file contains potentially unsafe content and cannot be accepted.", message),
                 null,
                 HttpStatusCode.BadRequest);
         }
