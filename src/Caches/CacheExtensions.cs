@@ -242,7 +242,7 @@ public static partial class CacheExtensions
 
         // A set, because a key served by more than one server, for example a primary and its
         // replica, would otherwise appear twice.
-        var rtn = new HashSet<string>();
+        var keys = new HashSet<string>();
         // A trailing '*' is always forced, so an exact key also matches longer keys that begin
         // with it.
         if (!pattern.EndsWith('*'))
@@ -267,7 +267,7 @@ public static partial class CacheExtensions
                         var current = key.ToString();
                         if (!string.IsNullOrWhiteSpace(current))
                         {
-                            rtn.Add(current);
+                            keys.Add(current);
                         }
                     }
                 }
@@ -279,7 +279,7 @@ public static partial class CacheExtensions
             CacheExtensionsLog.RedisInstanceError(logger, ex);
         }
 
-        return rtn;
+        return keys;
     }
 
     /// <summary>
