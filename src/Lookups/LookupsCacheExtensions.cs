@@ -66,7 +66,7 @@ public static class LookupsCacheExtensions
         // Paging is snapped to multiples of ten so cache keys repeat; for example a SkipCount of
         // 15 becomes 0 and a MaxResultCount of 25 becomes 10.
         if (
-            lookupRequest.SkipCount % 10.0m != 0.0m
+            lookupRequest.SkipCount % 10 != 0
             || lookupRequest.SkipCount < 0
             )
         {
@@ -74,7 +74,7 @@ public static class LookupsCacheExtensions
         }
 
         if (
-            lookupRequest.MaxResultCount % 10.0m != 0.0m
+            lookupRequest.MaxResultCount % 10 != 0
             || lookupRequest.MaxResultCount < 10
             )
         {

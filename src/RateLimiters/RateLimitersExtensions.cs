@@ -109,8 +109,6 @@ public static class RateLimitersExtensions
             RateLimitersLog.RateLimitExceeded(
                 logger,
                 context.HttpContext.Request.Path);
-
-            return;
         };
 
         return limiterOptions;

@@ -90,7 +90,7 @@ public static class PdfUploadSecurityScanner
             // 3. Walk each page's annotations ( /OpenAction JavaScript lives on pages & annots).
             foreach (PdfPage page in document.Pages)
             {
-                foreach (var annotItem in (PdfArray)page.Annotations)
+                foreach (var annotItem in page.Annotations)
                 {
                     if (annotItem is not PdfAnnotation annotation)
                     {

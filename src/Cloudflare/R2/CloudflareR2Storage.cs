@@ -382,7 +382,7 @@ public partial class CloudflareR2Storage : ICloudflareR2Storage
                 Key = key
             };
 
-            var res = await _amazonS3Client.GetObjectMetadataAsync(req, cancellationToken);
+            await _amazonS3Client.GetObjectMetadataAsync(req, cancellationToken);
             // Any error other than 404, such as 403, propagates rather than returning false.
             return true; // 200 OK → exists
         }
